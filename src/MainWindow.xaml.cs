@@ -74,6 +74,7 @@ namespace teltaRa
             grid_probe2.Visibility = System.Windows.Visibility.Hidden;
             grid_probe3.Visibility = System.Windows.Visibility.Hidden;
             grid_probe4.Visibility = System.Windows.Visibility.Hidden;
+            textblock_version.Text = "Version " + System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
 
             p1 = "1234";
             p2 = "1234";
