@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -89,12 +90,9 @@ namespace teltaRa
                     {
                         plain = decryptor.TransformFinalBlock(data, 16, data.Length - 16);
                     }
-                    for (int i = 0; i < marker.Length; i++)
+                    if (plain.Length < marker.Length || !plain.Take(marker.Length).SequenceEqual(marker))
                     {
-                        if (plain.Length < marker.Length || plain[i] != marker[i])
-                        {
-                            throw new CryptographicException("Wrong key.");
-                        }
+                        throw new CryptographicException("Wrong key.");
                     }
                     using (FileStream fs = new FileStream(output, FileMode.Create))
                     {
