@@ -171,6 +171,8 @@ namespace teltaRa
 #region Probes handler
         private void ButtonRefresh_Click(object sender, RoutedEventArgs e)
         {
+            // The refresh shows every probe unselected, so the selection starts again with it.
+            Array.Clear(probeSelected, 0, probeSelected.Length);
             updataProbeStatus();
         }
 
