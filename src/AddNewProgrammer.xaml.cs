@@ -677,12 +677,10 @@ namespace teltaRa
             {
                 if (s.Contains("Device family :"))
                 {
-                    char[] splitChars = new char[] { ':', ' ' };
                     Console.WriteLine(s);
-                    string[] temp = s.Split(splitChars);
-                    // Index 3 counts parts after splitting on both ':' and ' ', so it depends on
-                    // the exact spacing around the colon in the report line.
-                    value = temp[3];
+                    // The name is the rest of the line after the label, whatever the spacing
+                    // around the colon.
+                    value = s.Substring(s.IndexOf("Device family :") + "Device family :".Length).Trim();
                     break;
                 }
             }

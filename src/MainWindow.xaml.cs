@@ -487,8 +487,7 @@ namespace teltaRa
 
         /// <summary>
         /// Returns "No Target" when no line contains "Device family :". Otherwise it returns the
-        /// fourth token after splitting that line on ':' and ' ', so the result depends on the
-        /// exact spacing in the text.
+        /// rest of that line after the label, trimmed, whatever the spacing around the colon.
         /// </summary>
         private String parseResultSTring(string inputText)
         {
@@ -500,9 +499,8 @@ namespace teltaRa
             {
                 if (item.Contains("Device family :"))
                 {
-                    char[] delimiterChars2 = { ':', ' ' };
                     Console.WriteLine(item);
-                    output = item.Split(delimiterChars2)[3];
+                    output = item.Substring(item.IndexOf("Device family :") + "Device family :".Length).Trim();
                     break;
                 }
             }
@@ -649,6 +647,10 @@ namespace teltaRa
             {
                 MessageBox.Show(openFileDlg.FileName);
                 probe2_filename.Text = openFileDlg.FileName;
+            }
+            else
+            {
+                return;
             }
 
             try

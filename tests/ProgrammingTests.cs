@@ -164,8 +164,9 @@ namespace teltaRa.Tests
             STLinkAdapter mSTLink = new STLinkAdapter("");
             string text;
             Assert.Equal(0, mSTLink.ConnectToTarget("STM32F769", "0", out text));
-            // parseResultSTring: the fourth part of the "Device family :" line split on ':' and ' '.
-            Assert.Equal("STM32F76x/F77x", text.Split('\r', '\n').First(l => l.Contains("Device family :")).Split(':', ' ')[3]);
+            // parseResultSTring: the rest of the "Device family :" line after the label, trimmed.
+            string line = text.Split('\r', '\n').First(l => l.Contains("Device family :"));
+            Assert.Equal("STM32F76x/F77x", line.Substring(line.IndexOf("Device family :") + "Device family :".Length).Trim());
             Assert.NotEqual(0, mSTLink.ConnectToTarget("STM32F769", "1", out text));
             Assert.NotEqual(0, mSTLink.ConnectToTarget("STM32F769", "3", out text));
 
