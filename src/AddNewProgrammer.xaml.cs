@@ -2,7 +2,6 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Media;
 using System.Windows.Media.Imaging;
 
 using Microsoft.Win32;
@@ -188,7 +187,7 @@ namespace teltaRa
                 try
                 {
                     string uriString = "/icons/Bt1Def.png";
-                    btProbe1Img.Source = (ImageSource)new BitmapImage(new Uri(uriString, UriKind.Relative));
+                    btProbe1Img.Source = new BitmapImage(new Uri(uriString, UriKind.Relative));
                 }
                 catch (Exception ex)
                 {
@@ -201,7 +200,7 @@ namespace teltaRa
                 try
                 {
                     string uriString = "/icons/Bt1HoverPress.png";
-                    btProbe1Img.Source = (ImageSource)new BitmapImage(new Uri(uriString, UriKind.Relative));
+                    btProbe1Img.Source = new BitmapImage(new Uri(uriString, UriKind.Relative));
                 }
                 catch (Exception ex)
                 {
@@ -218,7 +217,7 @@ namespace teltaRa
                 try
                 {
                     string uriString = "/icons/Bt2Def.png";
-                    btProbe2Img.Source = (ImageSource)new BitmapImage(new Uri(uriString, UriKind.Relative));
+                    btProbe2Img.Source = new BitmapImage(new Uri(uriString, UriKind.Relative));
                 }
                 catch (Exception ex)
                 {
@@ -231,7 +230,7 @@ namespace teltaRa
                 try
                 {
                     string uriString = "/icons/Bt2HoverPress.png";
-                    btProbe2Img.Source = (ImageSource)new BitmapImage(new Uri(uriString, UriKind.Relative));
+                    btProbe2Img.Source = new BitmapImage(new Uri(uriString, UriKind.Relative));
                 }
                 catch (Exception ex)
                 {
@@ -249,7 +248,7 @@ namespace teltaRa
                 try
                 {
                     string uriString = "/icons/Bt3Def.png";
-                    btProbe3Img.Source = (ImageSource)new BitmapImage(new Uri(uriString, UriKind.Relative));
+                    btProbe3Img.Source = new BitmapImage(new Uri(uriString, UriKind.Relative));
                 }
                 catch (Exception ex)
                 {
@@ -262,7 +261,7 @@ namespace teltaRa
                 try
                 {
                     string uriString = "/icons/Bt3HoverPress.png";
-                    btProbe3Img.Source = (ImageSource)new BitmapImage(new Uri(uriString, UriKind.Relative));
+                    btProbe3Img.Source = new BitmapImage(new Uri(uriString, UriKind.Relative));
                 }
                 catch (Exception ex)
                 {
@@ -279,7 +278,7 @@ namespace teltaRa
                 try
                 {
                     string uriString = "/icons/Bt4Def.png";
-                    btProbe4Img.Source = (ImageSource)new BitmapImage(new Uri(uriString, UriKind.Relative));
+                    btProbe4Img.Source = new BitmapImage(new Uri(uriString, UriKind.Relative));
                 }
                 catch (Exception ex)
                 {
@@ -292,7 +291,7 @@ namespace teltaRa
                 try
                 {
                     string uriString = "/icons/Bt4HoverPress.png";
-                    btProbe4Img.Source = (ImageSource)new BitmapImage(new Uri(uriString, UriKind.Relative));
+                    btProbe4Img.Source = new BitmapImage(new Uri(uriString, UriKind.Relative));
                 }
                 catch (Exception ex)
                 {
@@ -311,33 +310,33 @@ namespace teltaRa
             try
             {
                 string uriString = "/icons/Bt1Dis.png";
-                btProbe1Img.Source = (ImageSource)new BitmapImage(new Uri(uriString, UriKind.Relative));
+                btProbe1Img.Source = new BitmapImage(new Uri(uriString, UriKind.Relative));
                 uriString = "/icons/Bt2Dis.png";
-                btProbe2Img.Source = (ImageSource)new BitmapImage(new Uri(uriString, UriKind.Relative));
+                btProbe2Img.Source = new BitmapImage(new Uri(uriString, UriKind.Relative));
                 uriString = "/icons/Bt3Dis.png";
-                btProbe3Img.Source = (ImageSource)new BitmapImage(new Uri(uriString, UriKind.Relative));
+                btProbe3Img.Source = new BitmapImage(new Uri(uriString, UriKind.Relative));
                 uriString = "/icons/Bt4Dis.png";
-                btProbe4Img.Source = (ImageSource)new BitmapImage(new Uri(uriString, UriKind.Relative));
+                btProbe4Img.Source = new BitmapImage(new Uri(uriString, UriKind.Relative));
 
                 if (numberOfProbes > 0)
                 {
                     uriString = "/icons/Bt1Def.png";
-                    btProbe1Img.Source = (ImageSource)new BitmapImage(new Uri(uriString, UriKind.Relative));
+                    btProbe1Img.Source = new BitmapImage(new Uri(uriString, UriKind.Relative));
                 }
                 if (numberOfProbes > 1)
                 {
                     uriString = "/icons/Bt2Def.png";
-                    btProbe2Img.Source = (ImageSource)new BitmapImage(new Uri(uriString, UriKind.Relative));
+                    btProbe2Img.Source = new BitmapImage(new Uri(uriString, UriKind.Relative));
                 }
                 if (numberOfProbes > 2)
                 {
                     uriString = "/icons/Bt3Def.png";
-                    btProbe3Img.Source = (ImageSource)new BitmapImage(new Uri(uriString, UriKind.Relative));
+                    btProbe3Img.Source = new BitmapImage(new Uri(uriString, UriKind.Relative));
                 }
                 if (numberOfProbes > 3)
                 {
                     uriString = "/icons/Bt4Def.png";
-                    btProbe4Img.Source = (ImageSource)new BitmapImage(new Uri(uriString, UriKind.Relative));
+                    btProbe4Img.Source = new BitmapImage(new Uri(uriString, UriKind.Relative));
                 }         
             }
             catch (Exception ex)
@@ -380,21 +379,21 @@ namespace teltaRa
                     if (ProbesInfo.probeInProcessing[0])
                     {
                         uriString = "/icons/Bt1Dis.png";
-                        btProbe1Img.Source = (ImageSource)new BitmapImage(new Uri(uriString, UriKind.Relative));
+                        btProbe1Img.Source = new BitmapImage(new Uri(uriString, UriKind.Relative));
                         button_Probe1.IsEnabled = false;
                     }
                     else
                     {
-                        btProbe1Img.Source = (ImageSource)new BitmapImage(new Uri(uriString, UriKind.Relative));
+                        btProbe1Img.Source = new BitmapImage(new Uri(uriString, UriKind.Relative));
                         button_Probe1.IsEnabled = true;
                     }
 
                     uriString = "/icons/Bt2Dis.png";
-                    btProbe2Img.Source = (ImageSource)new BitmapImage(new Uri(uriString, UriKind.Relative));
+                    btProbe2Img.Source = new BitmapImage(new Uri(uriString, UriKind.Relative));
                     uriString = "/icons/Bt3Dis.png";
-                    btProbe3Img.Source = (ImageSource)new BitmapImage(new Uri(uriString, UriKind.Relative));
+                    btProbe3Img.Source = new BitmapImage(new Uri(uriString, UriKind.Relative));
                     uriString = "/icons/Bt4Dis.png";
-                    btProbe4Img.Source = (ImageSource)new BitmapImage(new Uri(uriString, UriKind.Relative));
+                    btProbe4Img.Source = new BitmapImage(new Uri(uriString, UriKind.Relative));
 
                     // probeEnabled records only which probes were detected. Busy probes are still
                     // marked true here, and their state shows only on the buttons.
@@ -431,31 +430,31 @@ namespace teltaRa
                     if (ProbesInfo.probeInProcessing[0])
                     {
                         uriString = "/icons/Bt1Dis.png";
-                        btProbe1Img.Source = (ImageSource)new BitmapImage(new Uri(uriString, UriKind.Relative));
+                        btProbe1Img.Source = new BitmapImage(new Uri(uriString, UriKind.Relative));
                         button_Probe1.IsEnabled = false;
                     }
                     else
                     {
-                        btProbe1Img.Source = (ImageSource)new BitmapImage(new Uri(uriString, UriKind.Relative));
+                        btProbe1Img.Source = new BitmapImage(new Uri(uriString, UriKind.Relative));
                         button_Probe1.IsEnabled = true;
                     }
                     
                     if (ProbesInfo.probeInProcessing[1])
                     {
                         uriString = "/icons/Bt2Dis.png";
-                        btProbe2Img.Source = (ImageSource)new BitmapImage(new Uri(uriString, UriKind.Relative));
+                        btProbe2Img.Source = new BitmapImage(new Uri(uriString, UriKind.Relative));
                         buttonProbe2.IsEnabled = false;
                     }
                     else
                     {
                         uriString = "/icons/Bt2Def.png";
-                        btProbe2Img.Source = (ImageSource)new BitmapImage(new Uri(uriString, UriKind.Relative));
+                        btProbe2Img.Source = new BitmapImage(new Uri(uriString, UriKind.Relative));
                         buttonProbe2.IsEnabled = true;
                     }
                     uriString = "/icons/Bt3Dis.png";
-                    btProbe3Img.Source = (ImageSource)new BitmapImage(new Uri(uriString, UriKind.Relative));
+                    btProbe3Img.Source = new BitmapImage(new Uri(uriString, UriKind.Relative));
                     uriString = "/icons/Bt4Dis.png";
-                    btProbe4Img.Source = (ImageSource)new BitmapImage(new Uri(uriString, UriKind.Relative));
+                    btProbe4Img.Source = new BitmapImage(new Uri(uriString, UriKind.Relative));
 
                 }
                 catch (Exception ex)
@@ -484,42 +483,42 @@ namespace teltaRa
                     if (ProbesInfo.probeInProcessing[0])
                     {
                         uriString = "/icons/Bt1Dis.png";
-                        btProbe1Img.Source = (ImageSource)new BitmapImage(new Uri(uriString, UriKind.Relative));
+                        btProbe1Img.Source = new BitmapImage(new Uri(uriString, UriKind.Relative));
                         button_Probe1.IsEnabled = false;
                     }
                     else
                     {
-                        btProbe1Img.Source = (ImageSource)new BitmapImage(new Uri(uriString, UriKind.Relative));
+                        btProbe1Img.Source = new BitmapImage(new Uri(uriString, UriKind.Relative));
                         button_Probe1.IsEnabled = true;
                     }
 
                     if (ProbesInfo.probeInProcessing[1])
                     {
                         uriString = "/icons/Bt2Dis.png";
-                        btProbe2Img.Source = (ImageSource)new BitmapImage(new Uri(uriString, UriKind.Relative));
+                        btProbe2Img.Source = new BitmapImage(new Uri(uriString, UriKind.Relative));
                         buttonProbe2.IsEnabled = false;
                     }
                     else
                     {
                         uriString = "/icons/Bt2Def.png";
-                        btProbe2Img.Source = (ImageSource)new BitmapImage(new Uri(uriString, UriKind.Relative));
+                        btProbe2Img.Source = new BitmapImage(new Uri(uriString, UriKind.Relative));
                         buttonProbe2.IsEnabled = true;
                     }
 
                     if (ProbesInfo.probeInProcessing[2])
                     {
                         uriString = "/icons/Bt3Dis.png";
-                        btProbe3Img.Source = (ImageSource)new BitmapImage(new Uri(uriString, UriKind.Relative));
+                        btProbe3Img.Source = new BitmapImage(new Uri(uriString, UriKind.Relative));
                         buttonProbe3.IsEnabled = false;
                     }
                     else
                     {
                         uriString = "/icons/Bt3Def.png";
-                        btProbe3Img.Source = (ImageSource)new BitmapImage(new Uri(uriString, UriKind.Relative));
+                        btProbe3Img.Source = new BitmapImage(new Uri(uriString, UriKind.Relative));
                         buttonProbe3.IsEnabled = true;
                     }
                     uriString = "/icons/Bt4Dis.png";
-                    btProbe4Img.Source = (ImageSource)new BitmapImage(new Uri(uriString, UriKind.Relative));
+                    btProbe4Img.Source = new BitmapImage(new Uri(uriString, UriKind.Relative));
                 }
                 catch (Exception ex)
                 {
@@ -546,51 +545,51 @@ namespace teltaRa
                     if (ProbesInfo.probeInProcessing[0])
                     {
                         uriString = "/icons/Bt1Dis.png";
-                        btProbe1Img.Source = (ImageSource)new BitmapImage(new Uri(uriString, UriKind.Relative));
+                        btProbe1Img.Source = new BitmapImage(new Uri(uriString, UriKind.Relative));
                         button_Probe1.IsEnabled = false;
                     }
                     else
                     {
-                        btProbe1Img.Source = (ImageSource)new BitmapImage(new Uri(uriString, UriKind.Relative));
+                        btProbe1Img.Source = new BitmapImage(new Uri(uriString, UriKind.Relative));
                         button_Probe1.IsEnabled = true;
                     }
 
                     if (ProbesInfo.probeInProcessing[1])
                     {
                         uriString = "/icons/Bt2Dis.png";
-                        btProbe2Img.Source = (ImageSource)new BitmapImage(new Uri(uriString, UriKind.Relative));
+                        btProbe2Img.Source = new BitmapImage(new Uri(uriString, UriKind.Relative));
                         buttonProbe2.IsEnabled = false;
                     }
                     else
                     {
                         uriString = "/icons/Bt2Def.png";
-                        btProbe2Img.Source = (ImageSource)new BitmapImage(new Uri(uriString, UriKind.Relative));
+                        btProbe2Img.Source = new BitmapImage(new Uri(uriString, UriKind.Relative));
                         buttonProbe2.IsEnabled = true;
                     }
 
                     if (ProbesInfo.probeInProcessing[2])
                     {
                         uriString = "/icons/Bt3Dis.png";
-                        btProbe3Img.Source = (ImageSource)new BitmapImage(new Uri(uriString, UriKind.Relative));
+                        btProbe3Img.Source = new BitmapImage(new Uri(uriString, UriKind.Relative));
                         buttonProbe3.IsEnabled = false;
                     }
                     else
                     {
                         uriString = "/icons/Bt3Def.png";
-                        btProbe3Img.Source = (ImageSource)new BitmapImage(new Uri(uriString, UriKind.Relative));
+                        btProbe3Img.Source = new BitmapImage(new Uri(uriString, UriKind.Relative));
                         buttonProbe3.IsEnabled = true;
                     }
 
                     if (ProbesInfo.probeInProcessing[3])
                     {
                         uriString = "/icons/Bt4Dis.png";
-                        btProbe4Img.Source = (ImageSource)new BitmapImage(new Uri(uriString, UriKind.Relative));
+                        btProbe4Img.Source = new BitmapImage(new Uri(uriString, UriKind.Relative));
                         buttonProbe4.IsEnabled = false;
                     }
                     else
                     {
                         uriString = "/icons/Bt4Def.png";
-                        btProbe4Img.Source = (ImageSource)new BitmapImage(new Uri(uriString, UriKind.Relative));
+                        btProbe4Img.Source = new BitmapImage(new Uri(uriString, UriKind.Relative));
                         buttonProbe4.IsEnabled = true;
                     }
                 }
@@ -617,13 +616,13 @@ namespace teltaRa
                 {
                     string uriString;
                     uriString = "/icons/Bt1Dis.png";
-                    btProbe1Img.Source = (ImageSource)new BitmapImage(new Uri(uriString, UriKind.Relative));
+                    btProbe1Img.Source = new BitmapImage(new Uri(uriString, UriKind.Relative));
                     uriString = "/icons/Bt2Dis.png";
-                    btProbe2Img.Source = (ImageSource)new BitmapImage(new Uri(uriString, UriKind.Relative));
+                    btProbe2Img.Source = new BitmapImage(new Uri(uriString, UriKind.Relative));
                     uriString = "/icons/Bt3Dis.png";
-                    btProbe3Img.Source = (ImageSource)new BitmapImage(new Uri(uriString, UriKind.Relative));
+                    btProbe3Img.Source = new BitmapImage(new Uri(uriString, UriKind.Relative));
                     uriString = "/icons/Bt4Dis.png";
-                    btProbe4Img.Source = (ImageSource)new BitmapImage(new Uri(uriString, UriKind.Relative));
+                    btProbe4Img.Source = new BitmapImage(new Uri(uriString, UriKind.Relative));
                 }
                 catch (Exception ex)
                 {
@@ -637,7 +636,7 @@ namespace teltaRa
                 const int OK = 0;
                 // A return of 0 means the connection worked and the text holds the target report
                 // to parse.
-                int result = (int)stlink.ConnectToTarget("STM32F769", j.ToString(), out text );
+                int result = stlink.ConnectToTarget("STM32F769", j.ToString(), out text );
                 if (result == OK)
                 {
                     deviceFamilyString = parseResultSTring(text);
@@ -849,37 +848,37 @@ namespace teltaRa
         private void Button_ChooseFile_MouseEnter(object sender, MouseEventArgs e)
         {
             string uriString = "/icons/BtChangHoverPress.png";
-            imgChangeFile.Source = (ImageSource)new BitmapImage(new Uri(uriString, UriKind.Relative));
+            imgChangeFile.Source = new BitmapImage(new Uri(uriString, UriKind.Relative));
         }
 
         private void Button_ChooseFile_MouseLeave(object sender, MouseEventArgs e)
         {
             string uriString = "/icons/BtChangDef.png";
-            imgChangeFile.Source = (ImageSource)new BitmapImage(new Uri(uriString, UriKind.Relative));
+            imgChangeFile.Source = new BitmapImage(new Uri(uriString, UriKind.Relative));
         }
 
         private void ImgStartProgram_MouseEnter(object sender, MouseEventArgs e)
         {
             string uriString = "/icons/BtStartHoverPress.png";
-            imgStartProgram.Source = (ImageSource)new BitmapImage(new Uri(uriString, UriKind.Relative));
+            imgStartProgram.Source = new BitmapImage(new Uri(uriString, UriKind.Relative));
         }
 
         private void ImgStartProgram_MouseLeave(object sender, MouseEventArgs e)
         {
             string uriString = "/icons/BtStartDef.png";
-            imgStartProgram.Source = (ImageSource)new BitmapImage(new Uri(uriString, UriKind.Relative));
+            imgStartProgram.Source = new BitmapImage(new Uri(uriString, UriKind.Relative));
         }
 
         private void ButtonRefresh_MouseEnter(object sender, MouseEventArgs e)
         {
             string uriString = "/icons/BtUpdateDHoverPress.png";
-            btRefreshImg.Source = (ImageSource)new BitmapImage(new Uri(uriString, UriKind.Relative));
+            btRefreshImg.Source = new BitmapImage(new Uri(uriString, UriKind.Relative));
         }
 
         private void ButtonRefresh_MouseLeave(object sender, MouseEventArgs e)
         {
             string uriString = "/icons/BtUpdateDef.png";
-            btRefreshImg.Source = (ImageSource)new BitmapImage(new Uri(uriString, UriKind.Relative));
+            btRefreshImg.Source = new BitmapImage(new Uri(uriString, UriKind.Relative));
         }
         #endregion
     }

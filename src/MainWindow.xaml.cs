@@ -599,7 +599,7 @@ namespace teltaRa
             for (int i = 0;i< numberOfProbe; i++)
             {
                 string name = "NA";
-                int ret = (int)mSTLink.ConnectToTarget("STM32F769", i.ToString(), out listText);
+                int ret = mSTLink.ConnectToTarget("STM32F769", i.ToString(), out listText);
                 if(ret == 0)
                 {
                     name = parseResultSTring(listText );
@@ -655,10 +655,10 @@ namespace teltaRa
 
             try
             {
-                int retConnect = (int)mSTLink.ConnectToTarget("STM32F769", "1", out listText);
+                int retConnect = mSTLink.ConnectToTarget("STM32F769", "1", out listText);
                 if (retConnect == 0)
                 {
-                    int retProgram = (int)mSTLink.ProgramTarget("1", probe2_filename.Text, 0x08000000, out listText, out filePath);
+                    int retProgram = mSTLink.ProgramTarget("1", probe2_filename.Text, 0x08000000, out listText, out filePath);
                     if (retProgram == 0)
                     {
                         MessageBox.Show("Programming succeed.");
