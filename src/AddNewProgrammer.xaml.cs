@@ -127,8 +127,7 @@ namespace teltaRa
             // The joined password drops the separators, so "AB12", "CD34", "EF56" and "GH78"
             // become "AB12CD34EF56GH78". The four parts are also kept separately in p1 to p4 for
             // callers that need them.
-            string temp = textBlock_Key1.Text + textBlock_Key2.Text + textBlock_Key3.Text + textBlock_Key4.Text;
-            ProbesInfo.password = temp;
+            ProbesInfo.password = textBlock_Key1.Text + textBlock_Key2.Text + textBlock_Key3.Text + textBlock_Key4.Text;
             ProbesInfo.p1 = textBlock_Key1.Text;
             ProbesInfo.p2 = textBlock_Key2.Text;
             ProbesInfo.p3 = textBlock_Key3.Text;

@@ -129,7 +129,7 @@ namespace teltaRa
             if (!Directory.Exists(folder))
             {
                 // Try to create the directory.
-                DirectoryInfo di = Directory.CreateDirectory(folder);
+                Directory.CreateDirectory(folder);
                
             }
 
@@ -137,7 +137,7 @@ namespace teltaRa
             if (!Directory.Exists(folder))
             {
                 // Try to create the directory.
-                DirectoryInfo di = Directory.CreateDirectory(folder);
+                Directory.CreateDirectory(folder);
             }
 
             // Marks sfiles hidden and system. The process is started without waiting, so the
