@@ -1132,7 +1132,7 @@ namespace teltaRa
         /// </summary>
         void SetStartTheme(int probeID, string fileName)
         {
-            System.Windows.Media.Brush brushgreen = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(28, 160, 255));
+            System.Windows.Media.Brush brushBlue = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(28, 160, 255));
             DateTime msgTime = DateTime.Now;
 
             string strName = Path.GetFileName(fileName);
@@ -1142,8 +1142,8 @@ namespace teltaRa
             switch (probeID)
             {
                 case 0:
-                    probe1_progress.Foreground = brushgreen;
-                    probe1_percentage.Foreground = brushgreen;
+                    probe1_progress.Foreground = brushBlue;
+                    probe1_percentage.Foreground = brushBlue;
                     // The bar starts at 2% rather than 0.
                     probe1_percentage.Text = "2%";
                     probe1_progress.Value = 2;
@@ -1152,7 +1152,7 @@ namespace teltaRa
                     // is added.
                     probe1_filename.Text = "";
 
-                    probe1_filename.Inlines.Add(new Run(msg) { Foreground = brushgreen });
+                    probe1_filename.Inlines.Add(new Run(msg) { Foreground = brushBlue });
 
                     probe1_text.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(28, 160, 255));
                     probe1_text.Text = "Processing...";
@@ -1164,8 +1164,8 @@ namespace teltaRa
                     this.buttonStop1.Visibility = this.Visibility;
                     break;
                 case 1:
-                    probe2_progress.Foreground = brushgreen;
-                    probe2_percentage.Foreground = brushgreen;
+                    probe2_progress.Foreground = brushBlue;
+                    probe2_percentage.Foreground = brushBlue;
                     probe2_percentage.Text = "2%";
                     probe2_progress.Value = 2;
 
@@ -1181,14 +1181,14 @@ namespace teltaRa
                     this.buttonStop2.Visibility = this.Visibility;
                     break;
                 case 2:
-                    probe3_progress.Foreground = brushgreen;
-                    probe3_percentage.Foreground = brushgreen;
+                    probe3_progress.Foreground = brushBlue;
+                    probe3_percentage.Foreground = brushBlue;
                     probe3_percentage.Text = "2%";
                     probe3_progress.Value = 2;
 
                     probe3_filename.Text = "";
 
-                    probe3_filename.Inlines.Add(new Run(msg) { Foreground = brushgreen });
+                    probe3_filename.Inlines.Add(new Run(msg) { Foreground = brushBlue });
 
                     probe3_text.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(28, 160, 255));
                     probe3_text.Text = "Processing...";
@@ -1198,14 +1198,14 @@ namespace teltaRa
                     this.buttonStop3.Visibility = this.Visibility;
                     break;
                 case 3:
-                    probe4_progress.Foreground = brushgreen;
-                    probe4_percentage.Foreground = brushgreen;
+                    probe4_progress.Foreground = brushBlue;
+                    probe4_percentage.Foreground = brushBlue;
                     probe4_percentage.Text = "2%";
                     probe4_progress.Value = 2;
 
                     probe4_filename.Text = "";
 
-                    probe4_filename.Inlines.Add(new Run(msg) { Foreground = brushgreen });
+                    probe4_filename.Inlines.Add(new Run(msg) { Foreground = brushBlue });
 
                     probe4_text.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(28, 160, 255));
                     probe4_text.Text = "Processing...";
