@@ -402,7 +402,7 @@ namespace teltaRa
                     {
                         case 0:
                             probe1_percentage.Foreground = brushRed;
-                            probe1_text.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(251, 74, 74));
+                            probe1_text.Foreground = brushRed;
                             probe1_progress.Foreground = brushRed;
                             probe1_text.Text = "Error";
                             probe1_mark.Source = new BitmapImage(uriRed);
@@ -410,7 +410,7 @@ namespace teltaRa
                             break;
                         case 1:
                             probe2_percentage.Foreground = brushRed;
-                            probe2_text.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(251, 74, 74));
+                            probe2_text.Foreground = brushRed;
                             probe2_text.Text = "Error";
                             probe2_progress.Foreground = brushRed;
                             probe2_mark.Source = new BitmapImage(uriRed);
@@ -418,7 +418,7 @@ namespace teltaRa
                             break;
                         case 2:
                             probe3_percentage.Foreground = brushRed;
-                            probe3_text.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(251, 74, 74));
+                            probe3_text.Foreground = brushRed;
                             probe3_text.Text = "Error";
                             probe3_progress.Foreground = brushRed;
                             buttonStop3.Visibility = Visibility.Hidden;
@@ -426,7 +426,7 @@ namespace teltaRa
                             break;
                         case 3:
                             probe4_percentage.Foreground = brushRed;
-                            probe4_text.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(251, 74, 74));
+                            probe4_text.Foreground = brushRed;
                             probe4_text.Text = "Error";
                             probe4_progress.Foreground = brushRed;
                             buttonStop4.Visibility = Visibility.Hidden;
@@ -447,7 +447,7 @@ namespace teltaRa
                     {
                         case 0:
                             probe1_percentage.Foreground = brushRed;
-                            probe1_text.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(251, 74, 74));
+                            probe1_text.Foreground = brushRed;
                             probe1_progress.Foreground = brushRed;
                             probe1_text.Text = "Error";
                             probe1_mark.Source = new BitmapImage(uriRed);
@@ -455,7 +455,7 @@ namespace teltaRa
                             break;
                         case 1:
                             probe2_percentage.Foreground = brushRed;
-                            probe2_text.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(251, 74, 74));
+                            probe2_text.Foreground = brushRed;
                             probe2_text.Text = "Error";
                             probe2_progress.Foreground = brushRed;
                             probe2_mark.Source = new BitmapImage(uriRed);
@@ -463,7 +463,7 @@ namespace teltaRa
                             break;
                         case 2:
                             probe3_percentage.Foreground = brushRed;
-                            probe3_text.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(251, 74, 74));
+                            probe3_text.Foreground = brushRed;
                             probe3_text.Text = "Error";
                             probe3_progress.Foreground = brushRed;
                             buttonStop3.Visibility = Visibility.Hidden;
@@ -471,7 +471,7 @@ namespace teltaRa
                             break;
                         case 3:
                             probe4_percentage.Foreground = brushRed;
-                            probe4_text.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(251, 74, 74));
+                            probe4_text.Foreground = brushRed;
                             probe4_text.Text = "Error";
                             probe4_progress.Foreground = brushRed;
                             buttonStop4.Visibility = Visibility.Hidden;
@@ -1154,7 +1154,7 @@ namespace teltaRa
 
                     probe1_filename.Inlines.Add(new Run(msg) { Foreground = brushBlue });
 
-                    probe1_text.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(28, 160, 255));
+                    probe1_text.Foreground = brushBlue;
                     probe1_text.Text = "Processing...";
                     Uri uriGreen = new Uri("/icons/Processing1.png", UriKind.Relative);
                     probe1_mark.Source = new BitmapImage(uriGreen);
@@ -1171,9 +1171,9 @@ namespace teltaRa
 
                     probe2_filename.Text = "";
 
-                    probe2_filename.Inlines.Add(new Run(msg) { Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(28, 160, 255)) });
+                    probe2_filename.Inlines.Add(new Run(msg) { Foreground = brushBlue });
 
-                    probe2_text.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(28, 160, 255));
+                    probe2_text.Foreground = brushBlue;
                     probe2_text.Text = "Processing...";
                     Uri uriGreen2 = new Uri("/icons/Processing1.png", UriKind.Relative);
                     probe2_mark.Source = new BitmapImage(uriGreen2);
@@ -1190,7 +1190,7 @@ namespace teltaRa
 
                     probe3_filename.Inlines.Add(new Run(msg) { Foreground = brushBlue });
 
-                    probe3_text.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(28, 160, 255));
+                    probe3_text.Foreground = brushBlue;
                     probe3_text.Text = "Processing...";
                     Uri uriGreen3 = new Uri("/icons/Processing1.png", UriKind.Relative);
                     probe3_mark.Source = new BitmapImage(uriGreen3);
@@ -1207,7 +1207,7 @@ namespace teltaRa
 
                     probe4_filename.Inlines.Add(new Run(msg) { Foreground = brushBlue });
 
-                    probe4_text.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(28, 160, 255));
+                    probe4_text.Foreground = brushBlue;
                     probe4_text.Text = "Processing...";
                     Uri uriGreen4 = new Uri("/icons/Processing1.png", UriKind.Relative);
                     probe4_mark.Source = new BitmapImage(uriGreen4);
